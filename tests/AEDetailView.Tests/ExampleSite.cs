@@ -50,22 +50,35 @@ namespace DradaBex.Tests {
    }
   }
 
-  public string Dir { get { return _Dir; } }
+  public string Url { get { return _Url; } }
 
   public string Get(string path) {
    return _Client.GetStringAsync(_Url + path).Result;
+  }
+
+  // One item of a list through a template given in the URL, as the part with no list shows it.
+  public string Show(string list, string id, string template, string more = "") {
+   return Part("Default.aspx?AEDVList=" + list + "&AEDVId=" + Uri.EscapeDataString(id) + "&AEDVTemplate=" + Uri.EscapeDataString(template) + more, "g_2");
+  }
+
+  // Saved personalisation of a part, as the host keeps it; null forgets it.
+  public void Personalize(string id, string properties) {
+   string file = Path.Combine(_Dir, "App_Data/Personalization/" + id + ".xml");
+   Directory.CreateDirectory(Path.GetDirectoryName(file));
+   if (properties == null) File.Delete(file);
+   else File.WriteAllText(file, "<part>" + properties + "</part>");
   }
 
   public HttpResponseMessage Post(string path, IDictionary<string, string> form) {
    return _Client.PostAsync(_Url + path, new FormUrlEncodedContent(form)).Result;
   }
 
-  // The output of one web part on the page, up to the next heading.
+  // The output of one web part on the page, up to the styles that it writes after the template.
   public string Part(string path, string id) {
    string html = Get(path);
    int start = html.IndexOf("id=\"ctl00_Main_" + id + "\"");
    Assert.True(start >= 0, html);
-   int end = html.IndexOf("<h2>", start);
+   int end = html.IndexOf("<style>.AEButton", start);
    return html.Substring(start, (end < 0 ? html.Length : end) - start);
   }
 
