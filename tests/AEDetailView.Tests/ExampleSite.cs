@@ -61,6 +61,15 @@ namespace DradaBex.Tests {
    return Part("Default.aspx?AEDVList=" + list + "&AEDVId=" + Uri.EscapeDataString(id) + "&AEDVTemplate=" + Uri.EscapeDataString(template) + more, "g_2");
   }
 
+  // The site's web.config with more application settings, or as it came for "": the site restarts
+  // on the change, and the check tells when it has.
+  public void Configure(string settings, Func<bool> check) {
+   string file = Path.Combine(_Dir, "web.config");
+   string config = Regex.Replace(File.ReadAllText(file), "<!--AE-->.*<!--AE-->", "");
+   File.WriteAllText(file, config.Replace("<appSettings>", "<appSettings><!--AE-->" + settings + "<!--AE-->"));
+   for (int i = 0; i < 30 && !check(); i++) Thread.Sleep(1000);
+  }
+
   // Saved personalisation of a part, as the host keeps it; null forgets it.
   public void Personalize(string id, string properties) {
    string file = Path.Combine(_Dir, "App_Data/Personalization/" + id + ".xml");

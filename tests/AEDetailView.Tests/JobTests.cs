@@ -45,6 +45,14 @@ namespace DradaBex.Tests {
    Assert.Contains("<div class=\"feature\">Alan Turing: Inactive</div>", _Site.Show("Contacts", "3", "AEDV|status.txt"));
    Assert.Contains("<h3>Grace Hopper</h3>", _Site.Show("Contacts", "2", "/SiteAssets/contact.txt"));
    Assert.Contains("Product: <b>Analytical Engine</b>", _Site.Show("Products", "1", _Site.Url + "sites/other/SiteAssets/product.txt", "&AEDVSite=" + Uri.EscapeDataString(_Site.Url + "sites/other")));
+   Func<bool> fromSite = () => _Site.Show("Contacts", "2", "contact.txt").Contains("<h3>Grace Hopper</h3>");
+   try {
+    _Site.Configure("<add key='AEDV_TemplatePath' value='/SiteAssets/' />", fromSite);
+    Assert.True(fromSite());
+   }
+   finally {
+    _Site.Configure("", () => !fromSite());
+   }
   }
 
   [Fact]
