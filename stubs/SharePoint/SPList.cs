@@ -67,9 +67,9 @@ namespace Microsoft.SharePoint {
    IEnumerable<SPListItem> items = Items;
    XElement caml = XElement.Parse("<Query>" + query.Query + "</Query>");
    foreach (XElement part in caml.Elements()) {
-    XElement eq = part.Elements().SingleOrDefault();
+    XElement eq = part.Elements().Count() == 1 ? part.Elements().First() : null;
     XElement fieldRef = eq == null ? null : eq.Element("FieldRef");
-    if (part.Name != "Where" || eq.Name != "Eq" || fieldRef == null || eq.Element("Value") == null) {
+    if (part.Name != "Where" || fieldRef == null || eq.Name != "Eq" || eq.Element("Value") == null) {
      throw new ArgumentException("Cannot complete this action: the query " + query.Query + " is not supported.");
     }
     SPField field = Fields.GetField((string)fieldRef.Attribute("Name"));

@@ -2,7 +2,6 @@
 // from the content file that the web.config setting SPContent names (see README.md).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
