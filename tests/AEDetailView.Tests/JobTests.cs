@@ -57,12 +57,14 @@ namespace DradaBex.Tests {
 
   [Fact]
   public void TemplateTagsBecomeIconsLinksAndValues() {
-   string part = _Site.Show("Contacts", "2", "[fax][phone][cellphone][mail][fa-user]|[pageurl]|[itemid]|[who]", "&who=someone");
+   string part = _Site.Show("Contacts", "2", "[fax][phone][cellphone][mail][fa-user]|[pageurl]|[itemid]|[who][print][email][rating]", "&who=someone");
    foreach (string icon in new[] { "fax.png", "phone.png", "cellphone.png", "mail.png" }) {
     Assert.Contains("src='/_layouts/15/images/DradaBex/" + icon + "'", part);
    }
    Assert.Contains("class='fa fa-user'", part);
-   Assert.Contains("|/Default.aspx|2|someone", part);
+   Assert.Contains("|/Default.aspx|2|someone<a id='AEDVprintbutton'", part);
+   Assert.Contains("/_layouts/AEFormWebpart/AEForm.aspx?AEFormDialog=mailpage.txt&pageUrl=", part);
+   Assert.Contains("/_layouts/15/DradaBex/AERatingControl.aspx?IsDlg=1&list=Contacts&item=2'", part);
   }
 
   [Fact]
