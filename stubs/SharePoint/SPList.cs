@@ -38,6 +38,7 @@ namespace Microsoft.SharePoint {
  public class SPList {
   SPWeb _Web;
   XElement _Element;
+  SPFieldCollection _Fields;
 
   internal SPList(SPWeb web, XElement element) { _Web = web; _Element = element; }
 
@@ -47,7 +48,7 @@ namespace Microsoft.SharePoint {
   public string Title { get { return (string)_Element.Attribute("title"); } }
   public SPListTemplateType BaseTemplate { get { return (SPListTemplateType)((int?)_Element.Attribute("template") ?? 100); } }
   public string ParentWebUrl { get { return _Web.ServerRelativeUrl; } }
-  public SPFieldCollection Fields { get { return new SPFieldCollection(this, _Element.Elements("field")); } }
+  public SPFieldCollection Fields { get { return _Fields ?? (_Fields = new SPFieldCollection(this, _Element.Elements("field"))); } }
   public SPListItemCollection Items { get { return new SPListItemCollection(_Element.Elements("item").Select(i => new SPListItem(this, i))); } }
   public SPViewCollection Views { get { return new SPViewCollection(_Element.Elements("view").Select(v => new SPView(v))); } }
   public SPFormCollection Forms { get { return new SPFormCollection(RootFolder); } }
@@ -102,7 +103,7 @@ namespace Microsoft.SharePoint {
    SPFieldCollection fields = _Items[0].ParentList.Fields;
    foreach (SPField field in fields) table.Columns.Add(field.InternalName);
    foreach (SPListItem item in _Items) {
-    table.Rows.Add(fields.Select(f => item[f.InternalName] == null ? (object)DBNull.Value : item[f.InternalName].ToString()).ToArray());
+    table.Rows.Add(fields.Select(f => item[f.InternalName]).Select(v => v == null ? (object)DBNull.Value : v.ToString()).ToArray());
    }
    return table;
   }
