@@ -12,13 +12,15 @@ namespace Host {
 
  public class ListViewPart : WebControl, IWebPartField, IWebPartRow {
   string _ListName = "";
+  DataTable _Table;
 
   public string ListName {
    get { return _ListName; }
    set { _ListName = value; }
   }
 
-  DataTable Table { get { return SPContext.Current.Web.Lists[_ListName].Items.GetDataTable(); } }
+  // Read once a request: rendering and both connections use it.
+  DataTable Table { get { return _Table ?? (_Table = SPContext.Current.Web.Lists[_ListName].Items.GetDataTable()); } }
   string Selected { get { return Page.Request.QueryString["ID"]; } }
 
   protected override void RenderContents(HtmlTextWriter writer) {
@@ -39,7 +41,7 @@ namespace Host {
   PropertyDescriptorCollection IWebPartRow.Schema { get { return TypeDescriptor.GetProperties(Table.DefaultView[0]); } }
 
   void IWebPartRow.GetRowData(RowCallback callback) {
-   DataView view = Table.DefaultView;
+   DataView view = new DataView(Table);
    view.RowFilter = "ID = '" + (Selected ?? "").Replace("'", "''") + "'";
    callback(view.Count > 0 ? view[0] : null);
   }
