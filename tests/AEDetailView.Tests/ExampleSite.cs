@@ -67,7 +67,17 @@ namespace DradaBex.Tests {
    string file = Path.Combine(_Dir, "web.config");
    string config = Regex.Replace(File.ReadAllText(file), "<!--AE-->.*<!--AE-->", "");
    File.WriteAllText(file, config.Replace("<appSettings>", "<appSettings><!--AE-->" + settings + "<!--AE-->"));
-   for (int i = 0; i < 30 && !check(); i++) Thread.Sleep(1000);
+   for (int i = 0; i < 30 && !Answers(check); i++) Thread.Sleep(1000);
+  }
+
+  // A request that fails while the site restarts counts as not yet.
+  static bool Answers(Func<bool> check) {
+   try {
+    return check();
+   }
+   catch (AggregateException) {
+    return false;
+   }
   }
 
   // Saved personalisation of a part, as the host keeps it; null forgets it.
