@@ -727,7 +727,7 @@ namespace DradaBex {
          else if (isExternalList) {
           lidOpen=1;
          }
-         else if (!string.IsNullOrEmpty(listItemID)) int.TryParse(listItemID,out lidOpen);
+         else if (!string.IsNullOrEmpty(listItemID) && string.IsNullOrEmpty(strListColumn) && string.IsNullOrEmpty(strCamlQuery)) int.TryParse(listItemID,out lidOpen);
          else {
           foreach (SPListItem simpleItem1 in simpleItemCollection) {
            lidOpen = simpleItem1.ID;

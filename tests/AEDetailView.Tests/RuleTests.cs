@@ -64,9 +64,10 @@ namespace DradaBex.Tests {
 
   [Fact]
   public void ItemIsChosenByColumnQueryViewDefaultTopExternalIdOrControl() {
-   Assert.Contains("Alan Turing", _Site.Show("Contacts", "3", "{Title}", Options("listcolumn=ID")));
-   string byId = "caml=<Where><Eq><FieldRef Name='ID' /><Value Type='Text'>{id}</Value></Eq></Where>";
-   Assert.Contains("Grace Hopper", _Site.Show("Contacts", "2", "{Title}", Options(byId)));
+   Assert.Contains("Alan Turing", _Site.Show("Contacts", "Alan Turing", "{Title}", Options("listcolumn=Title")));
+   Assert.Contains("Alan Turing", _Site.Show("Contacts", "41", "{Title}", Options("listcolumn=Age")));
+   string byAge = "caml=<Where><Eq><FieldRef Name='Age' /><Value Type='Text'>{id}</Value></Eq></Where>";
+   Assert.Contains("Grace Hopper", _Site.Show("Contacts", "85", "{Title}", Options(byAge)));
    string byStatus = "caml=<Where><Eq><FieldRef Name='Status' /><Value Type='Text'>{status}</Value></Eq></Where>";
    Assert.Contains("Alan Turing", _Site.Show("Contacts", "", "{Title}", "&status=Inactive" + Options(byStatus)));
    Assert.Contains("Grace Hopper", _Site.Show("Contacts", "", "{Title}", Options("default=2")));
