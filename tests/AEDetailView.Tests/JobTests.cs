@@ -112,6 +112,7 @@ namespace DradaBex.Tests {
    Assert.Contains("DTEND:" + Utc(new DateTime(2026, 7, 10, 23, 0, 0)), ics);
    Assert.Contains("SUMMARY:Summer party", ics);
    Assert.Contains("LOCATION:Garden", ics);
+   Assert.Contains("SUMMARY:Summer party", _Site.Post("Default.aspx", form).Content.ReadAsStringAsync().Result);
   }
 
   static string Utc(DateTime local) {
