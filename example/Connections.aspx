@@ -14,5 +14,5 @@
  <h2>By field connection</h2>
  <dx:AEDetailView ID="g_3" runat="server" ListName="Contacts" Template="Field: {Title}, {E-Mail}" />
  <h2>By row connection</h2>
- <dx:AEDetailView ID="g_4" runat="server" Template="Row: {Title}, {EMail}, {Phone}" />
+ <dx:AEDetailView ID="g_4" runat="server" Template="Row: {Title}, {EMail}, {WorkPhone}" />
 </asp:Content>

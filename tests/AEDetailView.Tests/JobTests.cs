@@ -74,8 +74,8 @@ namespace DradaBex.Tests {
 
   [Fact]
   public void RowConnectionFillsTheTemplateAndTheViewsItemTheRest() {
-   Assert.Contains("Row: Grace Hopper, grace@contoso.example, {Phone}", _Site.Part("Connections.aspx?ID=2", "g_4"));
-   Assert.Contains("Row: Ada Lovelace, ada@contoso.example, +44 161 555 0103", _Site.Part("Connections.aspx?ID=1&SelectedID=3&View=7a1e0001-0000-4000-8000-000000000001", "g_4"));
+   Assert.Contains("Row: Grace Hopper, grace@contoso.example, +1 212 555 0102", _Site.Part("Connections.aspx?ID=2", "g_4"));
+   Assert.Contains("Row: Ada Lovelace, +44 161 555 0103", _Site.Part("Connections.aspx?ID=1&SelectedID=3&View=7a1e0001-0000-4000-8000-000000000001&AEDVTemplate=" + Uri.EscapeDataString("Row: {Title}, {Phone}"), "g_4"));
   }
 
   [Fact]
