@@ -70,12 +70,12 @@ namespace DradaBex.Tests {
    for (int i = 0; i < 30 && !Answers(check); i++) Thread.Sleep(1000);
   }
 
-  // A request that fails while the site restarts counts as not yet.
+  // A request that fails, or answers without the part, while the site restarts counts as not yet.
   static bool Answers(Func<bool> check) {
    try {
     return check();
    }
-   catch (AggregateException) {
+   catch (Exception) {
     return false;
    }
   }
