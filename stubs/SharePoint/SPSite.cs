@@ -28,8 +28,13 @@ namespace Microsoft.SharePoint {
    }
   }
 
+  // Written beside the file, one a domain, then put in its place: a reader sees the old file or the new one, whole.
   internal static void Save() {
-   lock (typeof(SPContent)) { _Document.Save(_Path); }
+   lock (typeof(SPContent)) {
+    string next = _Path + "." + AppDomain.CurrentDomain.Id + ".new";
+    _Document.Save(next);
+    File.Replace(next, _Path, null);
+   }
   }
 
   // A path lies under a folder when it is the folder or one of its descendants.
