@@ -339,7 +339,8 @@ namespace DradaBex {
    string pictureTooltip = "open picture..";
    bool tocOption = false;
    string bean = HttpContext.Current.Request.QueryString["AEDVOptions"];
-   if (string.IsNullOrEmpty(bean)) bean=_Options; else bean = bean.Replace("$","|");
+   bool authorOptions = string.IsNullOrEmpty(bean); //the URL's options set no script or style
+   if (authorOptions) bean=_Options; else bean = bean.Replace("$","|");
    string[] optvalues = bean.Split('|');
    for(int j=0; j<optvalues.Length; j++) {
     string opt = optvalues[j];
@@ -352,10 +353,10 @@ namespace DradaBex {
     switch (opt.ToLower()) {
      case "listcolumn": strListColumn = val; break;
      case "notfound" : startMessage = val; break;
-     case "css": style = val; break;
+     case "css": if (authorOptions) style = val; break;
      case "itemid": listItemID = val; break;
-     case "javascript": contextMenu = val; break;
-     case "javascriptafter": script2 = val; break;
+     case "javascript": if (authorOptions) contextMenu = val; break;
+     case "javascriptafter": if (authorOptions) script2 = val; break;
      case "thumbnail": thumbnailWidth = val; break;
      case "wiki": strWikiColumn = val; break;
      case "wikilink": strWikiLink = val; break;
@@ -389,7 +390,7 @@ namespace DradaBex {
 
    
    string strMyTemplate = _Template;
-   string strTemplate = HttpContext.Current.Request.QueryString["AEDVTemplate"];
+   string strTemplate = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString["AEDVTemplate"]);
    if (string.IsNullOrEmpty(strTemplate)) strTemplate=strMyTemplate;
    if (string.IsNullOrEmpty(strTemplate)) {
     writer.Write("Please define the Field Template!"); return;
@@ -451,15 +452,18 @@ namespace DradaBex {
      if (SPVersion == 15) myPath = myPath.Replace("\\14", "\\15");
      else if (SPVersion == 16) myPath = myPath.Replace("\\14", "\\16");
      string strTemplatePath = "";
+     string templateFolder = myPath + "\\DradaBex\\";
      int pos = strTemplate.IndexOf("|");
      if (pos>0) {
       int pos9 = myPath.LastIndexOf("\\");
-      strTemplatePath = myPath.Substring(0,pos9) + "\\Features\\" + strTemplate.Substring(0,pos) + "\\" + strTemplate.Substring(pos+1);
+      templateFolder = myPath.Substring(0,pos9) + "\\Features\\";
+      strTemplatePath = templateFolder + strTemplate.Substring(0,pos) + "\\" + strTemplate.Substring(pos+1);
      }
-     else strTemplatePath = myPath + "\\DradaBex\\" + strTemplate;
+     else strTemplatePath = templateFolder + strTemplate;
      if (trace) dmp += "<li>TemplatePath=" + strTemplatePath;
 
-     if (File.Exists(strTemplatePath)) {
+     //only files inside the templates' folder
+     if (File.Exists(strTemplatePath) && Path.GetFullPath(strTemplatePath).StartsWith(Path.GetFullPath(templateFolder))) {
       strTemplate = "";
       try {
        StreamReader template = new StreamReader(strTemplatePath);

@@ -45,6 +45,7 @@ namespace DradaBex.Tests {
    Assert.Contains("<div class=\"feature\">Alan Turing: Inactive</div>", _Site.Show("Contacts", "3", "AEDV|status.txt"));
    Assert.Contains("<h3>Grace Hopper</h3>", _Site.Show("Contacts", "2", "/SiteAssets/contact.txt"));
    Assert.Contains("Product: <b>Analytical Engine</b>", _Site.Show("Products", "1", _Site.Url + "sites/other/SiteAssets/product.txt", "&AEDVSite=" + Uri.EscapeDataString(_Site.Url + "sites/other")));
+   Assert.Contains("&lt;b&gt;Ada Lovelace&lt;/b&gt;", _Site.Show("Contacts", "1", "<b>{Title}</b>"));
    Func<bool> fromSite = () => _Site.Show("Contacts", "2", "contact.txt").Contains("<h3>Grace Hopper</h3>");
    try {
     _Site.Configure("<add key='AEDV_TemplatePath' value='/SiteAssets/' />", fromSite);
@@ -150,13 +151,17 @@ namespace DradaBex.Tests {
   [Fact]
   public void PageOptionsDisableTraceAndStyleThePart() {
    Assert.DoesNotContain("Ada", _Site.Part("Default.aspx?AEdisabled=1", "g_1"));
-   string page = _Site.Get("Default.aspx?AEDVId=2&aetrace=1&ribbon=0&useragent=chrome/99&AEDVOptions=" + Uri.EscapeDataString("css=.x{color:red}$javascript=var who='{Title}';"));
+   // Script and style come from the Options property, not from the URL's options.
+   string page = _Site.Get("Default.aspx?AEDVId=2&aetrace=1&ribbon=0&AEDVOptions=" + Uri.EscapeDataString("css=.x{color:red}$javascript=var who='{Title}';"));
    Assert.Contains("<li>Option css=.x{color:red}", page);
-   Assert.Contains("<script type='text/javascript'>var who='Grace Hopper';</script>", page);
-   Assert.Contains(".x{color:red} #s4-ribbonrow {display:none} .ms-dlgContent {position:fixed !important}", page);
+   Assert.DoesNotContain("var who='Grace Hopper'", page);
+   Assert.DoesNotContain(".x{color:red} #s4-ribbonrow", page);
    try {
-    _Site.Personalize("g_2", "<Options>dashicons=1|hide=1</Options>");
-    Assert.Contains("dashicons.min.css", _Site.Get("Default.aspx"));
+    _Site.Personalize("g_2", "<Options>dashicons=1|hide=1|css=.x{color:red}|javascript=var who='{Title}';</Options>");
+    page = _Site.Get("Default.aspx?AEDVList=Contacts&AEDVId=2&ribbon=0&useragent=chrome/99");
+    Assert.Contains("<script type='text/javascript'>var who='Grace Hopper';</script>", page);
+    Assert.Contains(".x{color:red} #s4-ribbonrow {display:none} .ms-dlgContent {position:fixed !important}", page);
+    Assert.Contains("dashicons.min.css", page);
     Assert.DoesNotContain("Alan", _Site.Show("Contacts", "3", "{Title}", "&s=search"));
    }
    finally {

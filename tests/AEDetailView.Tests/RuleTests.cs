@@ -17,10 +17,10 @@ namespace DradaBex.Tests {
 
   [Fact]
   public void FieldTypesAreFormatted() {
-   string part = _Site.Show("Contacts", "1", "{Homepage}#{Homepage/raw}#{Photo/picture:60}#{Skills}#{Salary/0.00}#{Birthday/yyyy-MM-dd HH:mm}#{Active/On;Off}#{Active}#{Department}#{Age/mask=<b>[v]</b>}#[Status:has status]{Status}#{Greeting}#{Bio}#{$EMail/plain}", Options("multichoiceseparator= + "));
+   string part = _Site.Show("Contacts", "1", "{Homepage}#{Homepage/raw}#{Photo/picture:60}#{Skills}#{Salary/0.00}#{Birthday/yyyy-MM-dd HH:mm}#{Active/On;Off}#{Active}#{Department}#{Age/mask=([v])}#[Status:has status]{Status}#{Greeting}#{Bio}#{$EMail/plain}", Options("multichoiceseparator= + "));
    Assert.Contains("<a class=AEDVlink href='http://ada.contoso.example/'> Ada's page</a>#http://ada.contoso.example/#", part);
    Assert.Contains("src='/_layouts/15/images/DradaBex/Avatar.gif' class=AEDVpicture style='max-width:60px;", part);
-   Assert.Contains("#Math + Poetry#1234.50#1815-12-10 09:30#On#Yes#Research; Math#<b>36</b>#has statusActive#Hello Ada#Analyst<h2>Early life</h2>", part);
+   Assert.Contains("#Math + Poetry#1234.50#1815-12-10 09:30#On#Yes#Research; Math#(36)#has statusActive#Hello Ada#Analyst<h2>Early life</h2>", part);
    Assert.Contains("#<a href='mailto:ada@contoso.example'>ada@contoso.example</a>", part);
    Assert.Contains("#No#", _Site.Show("Contacts", "2", "#{Active}#"));
    Assert.Equal("##", Tail(_Site.Show("Contacts", "2", "#[Photo:picture]{Photo}#")));
