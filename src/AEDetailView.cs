@@ -229,7 +229,7 @@ namespace DradaBex {
    if (hasFilterCombo && !Page.IsPostBack) {
     if (trace) dmp += "<li>Load Combo..";
     int p = _Options.IndexOf("filtercombo=");
-    string colname = _Options.Substring(p+12);
+    string colname = _Options.Substring(p+12).Split('|')[0];
     if (colname=="Title") {
      filterCombo.DataSource = SPContext.Current.Web.Lists[_ListName].Items;
     }
@@ -616,7 +616,7 @@ namespace DradaBex {
          viewFound = true;
          if (trace) dmp += "<br><font color=red>FOUND</font>";
          SPListItemCollection spItems = spList.Items;
-         SPListItem spItem = spItems[itemId-1];
+         SPListItem spItem = spItems.GetItemById(itemId);
          foreach (SPField spField in spList.Fields) {
           if (trace) dmp += "<br><b>" + spField.InternalName + "/" + spField.Title + "/" + spField.FieldValueType + "=</b>";
           if (tmpTemplate.Contains("{" + spField.Title + "}")){

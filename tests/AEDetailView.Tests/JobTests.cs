@@ -77,10 +77,18 @@ namespace DradaBex.Tests {
   public void RowConnectionFillsTheTemplateAndTheViewsItemTheRest() {
    Assert.Contains("Row: Grace Hopper, grace@contoso.example, +1 212 555 0102", _Site.Part("Connections.aspx?ID=2", "g_4"));
    Assert.Contains("Row: Ada Lovelace, +44 161 555 0103", _Site.Part("Connections.aspx?ID=1&SelectedID=3&View=7a1e0001-0000-4000-8000-000000000001&AEDVTemplate=" + Uri.EscapeDataString("Row: {Title}, {Phone}"), "g_4"));
+   Assert.Contains("Row: Alan Turing in Cambridge", _Site.Part("Connections.aspx?ID=3&SelectedID=5&View=7a1e0002-0000-4000-8000-000000000002&AEDVTemplate=" + Uri.EscapeDataString("Row: {Title} in {Ort}"), "g_4"));
   }
 
   [Fact]
   public void FilterComboChoiceIsKeptAsTheItem() {
+   try {
+    _Site.Personalize("g_5", "<Options>filtercombo=Title|thumbnail=80</Options>");
+    Assert.Contains("<option value=\"3\">Alan Turing</option>", _Site.Part("Combo.aspx?edit=1", "g_5"));
+   }
+   finally {
+    _Site.Personalize("g_5", null);
+   }
    Assert.DoesNotContain("<select", _Site.Part("Combo.aspx", "g_5"));
    Dictionary<string, string> form = _Site.Form("Combo.aspx?edit=1");
    Assert.Contains("<option value=\"3\">Alan Turing</option>", _Site.Part("Combo.aspx?edit=1", "g_5"));
