@@ -281,7 +281,7 @@ namespace DradaBex {
    if (string.IsNullOrEmpty(listItemID)) listItemID=_Item;
    string controlID = "";
    if (listItemID.StartsWith("[")) {
-    controlID = _Item.Substring(1).Replace("]","");
+    controlID = listItemID.Substring(1).Replace("]","");
    }
    if (trace) dmp += "<li>PreValue=" + ViewState["sender"];
    if (Page.IsPostBack && !string.IsNullOrEmpty(controlID)) {
@@ -467,9 +467,7 @@ namespace DradaBex {
       strTemplate = "";
       try {
        StreamReader template = new StreamReader(strTemplatePath);
-       while (template.Peek()>=0) {
-        strTemplate += template.ReadLine();
-       }
+       strTemplate = template.ReadToEnd();
        template.Close();
        if (strTemplate.Contains("[trace]")) trace = true;
       }
@@ -823,7 +821,7 @@ namespace DradaBex {
             urlref = val.Substring(0,comma);
            }
            string ext = urlref.Substring(urlref.LastIndexOf('.')).ToLower();
-           if (".bmp.gif.jpg.png.jpeg".IndexOf(ext)>0 || urlref.Contains("DocIdRedir.aspx")) {
+           if (".bmp.gif.jpg.png.jpeg".IndexOf(ext)>=0 || urlref.Contains("DocIdRedir.aspx")) {
             val = urlref;
             //auto detect picture
             if (formatOption.StartsWith("picture")) {
@@ -1017,7 +1015,7 @@ namespace DradaBex {
              else if (formatOption.Contains("e-mail")) {
               val += "&nbsp;<a class=AEDVemail href='mailto:" + uval.User.Email + "'><img src='" + fontPath + "MailIcon.gif' border=0 style='vertical-align:text-bottom' title='send mail..'></a>";
              }
-             if (sep == "<p>") val += "</p>";
+             if (sep.StartsWith("<p")) val += "</p>";
              nbr++;
             }
            }
@@ -1033,7 +1031,7 @@ namespace DradaBex {
               if (trace) dmp += "<br>Attachment=" + attachmentUrl;
               int loc = fileName.LastIndexOf('.');
               string ext = fileName.Substring(loc).ToLower();
-              if (".bmp.gif.jpg.png.jpeg".IndexOf(ext)>0) {
+              if (".bmp.gif.jpg.png.jpeg".IndexOf(ext)>=0) {
                if (formatOption.StartsWith("thumbnailvertical")) {
                 string k0 = thumbnailWidth;
                 int p1=formatOption.IndexOf(":");
@@ -1817,7 +1815,7 @@ namespace DradaBex {
     writer.Write("<script type='text/javascript'>" + contextMenu + "</script>");
    }
 
-   string us = HttpContext.Current.Request.UserAgent.ToLower();
+   string us = (HttpContext.Current.Request.UserAgent ?? "").ToLower();
    string testus = HttpContext.Current.Request.QueryString["useragent"];
    if (!string.IsNullOrEmpty(testus)) us = testus;
    bool isChrome = us.Contains("chrome/");
@@ -1941,7 +1939,7 @@ namespace DradaBex {
      tejit = "onclick=\"javascript:openAEDVEditTemplateDialog" + wpInstance + "('" + lec + "','Edit Template','Template');\" href='#'>";
      writer.Write("<div style='margin-bottom:8px'><a class=AEDVEditButton " + tejit + "<img src='/_layouts/images/wpedit.gif' border=0 title='Edit Template..'> Edit Template..</a></div>");
      writer.Write("</div>");
-     style = ".AEDVsave:hover {background:#e6f2fa} " + style;
+     lit += "<style>.AEDVsave:hover {background:#e6f2fa}</style>";
     }
    }
    writer.Write(lit);
