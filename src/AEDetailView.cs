@@ -490,7 +490,7 @@ namespace DradaBex {
    if (trace) dmp+="<li>Item ID=" + HttpUtility.HtmlEncode(listItemID);
    if (!string.IsNullOrEmpty(listItemID) && listItemID.StartsWith("{")) {
     listItemID = listItemID.Substring(1).Replace("}","");
-    listItemID = (string)HttpContext.Current.Request.QueryString[listItemID];
+    listItemID = HttpContext.Current.Request.QueryString[listItemID];
     if (trace) dmp+="<li>Item ID via URL=" + HttpUtility.HtmlEncode(listItemID);
    }
    if (string.IsNullOrEmpty(listItemID)) listItemID=strDefault;
@@ -602,7 +602,6 @@ namespace DradaBex {
       // load data from Scorecard
       Guid viewID = new Guid(HttpContext.Current.Request.QueryString["View"]);
       int itemId = int.Parse(HttpContext.Current.Request.QueryString["SelectedID"]);
-      SPSite simpleSite = SPContext.Current.Site;
       SPWeb simpleWeb = SPContext.Current.Web;
       bool viewFound = false;
 
@@ -679,8 +678,7 @@ namespace DradaBex {
        else {
         simpleList = simpleWeb.Lists[listName];
        }
-       int listType = (int)simpleList.BaseTemplate;
-       bool isExternalList = (listType == 600);
+       bool isExternalList = (simpleList.BaseTemplate == SPListTemplateType.ExternalList);
        SPListItem simpleItem = null;
        if (!string.IsNullOrEmpty(strListColumn) || !string.IsNullOrEmpty(strViewName) || !string.IsNullOrEmpty(strCamlQuery) || !int.TryParse(listItemID,out lidOpen) || isExternalList) {
         SPListItemCollection simpleItemCollection = null;
@@ -764,10 +762,10 @@ namespace DradaBex {
         string xx = "";
         string xxx = "";
         string thisPageUrl = HttpContext.Current.Request.Url.PathAndQuery;
-        if (thisPageUrl.Contains("?")) thisPageUrl=thisPageUrl.Remove((thisPageUrl).IndexOf("?"));
+        if (thisPageUrl.Contains("?")) thisPageUrl=thisPageUrl.Remove(thisPageUrl.IndexOf("?"));
 
         DateTime myServerTime = SPUtility.GetServerNow(simpleWeb);
-        DateTime myLocalTime = (DateTime)simpleWeb.RegionalSettings.TimeZone.UTCToLocalTime(myServerTime);
+        DateTime myLocalTime = simpleWeb.RegionalSettings.TimeZone.UTCToLocalTime(myServerTime);
 
 
         string vloc="";
@@ -922,7 +920,7 @@ namespace DradaBex {
                add2Link = "href='" + thisPageUrl + "?AEDVId=" + id + "'>";
               }
               else if (formatOption=="file" || formatOption=="file_br") {
-               string fileRef = ((SPListItem)lookupList.GetItemById(id))["FileRef"].ToString();
+               string fileRef = lookupList.GetItemById(id)["FileRef"].ToString();
                if (trace) dmp+= "<br>" + fileRef;
                add2Link = "href='" + fileRef + "' target=_blank>";
               }
@@ -1329,8 +1327,7 @@ namespace DradaBex {
            else if (spField.Type == SPFieldType.Lookup) {
             //need to extract the text from lookup field
             int pos=val.IndexOf(";#");
-            string list=val.Substring(pos+2);
-            val=list; val=list;
+            val=val.Substring(pos+2);
            }
            if (trace) dmp += val;
           }

@@ -9,7 +9,7 @@ namespace DradaBex
         protected override void RenderContents(System.Web.UI.HtmlTextWriter writer)
         {
             writer.Write("AE Detail View Web Part<br>&copy; 2021 <a href='http://www.contoso.example/sharepoint' title='Contoso Labs Sharepoint Homepage'>CONTOSO LABS</a>");
-            writer.Write("<br><span style='color:gray'>Version " + "2.0.41" + "</span>");    
+            writer.Write("<br><span style='color:gray'>Version " + AEDetailView.version + "</span>");    
            
             writer.Write("&nbsp;<a href='http://www.contoso.example/apps/page.asp?Q=5805' target=_blank>(Details..)</a>");
             // The green licence line is written only when a note is present.
