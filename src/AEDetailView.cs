@@ -311,8 +311,8 @@ namespace DradaBex {
    if (isDisabled) return;
    if (trace) dmp += "<li><b>Render</b>";
    string strListColumn = "";
-   string contextMenu = "";
-   string startMessage = "No such record!";
+   string javaScript = "";
+   string notFoundMessage = "No such record!";
    string thumbnailWidth = "100";
    string strWikiColumn = "";
    string rowlimit = "";
@@ -321,7 +321,7 @@ namespace DradaBex {
    string strCamlQuery = "";
    string style = "";
    string strViewName = "";
-   string script2 = "";
+   string javaScriptAfter = "";
    string strTabActive = "orange";
    string strTabText = "white";
    string strTabInactive = "silver";
@@ -352,11 +352,11 @@ namespace DradaBex {
     }
     switch (opt.ToLower()) {
      case "listcolumn": strListColumn = val; break;
-     case "notfound" : startMessage = val; break;
+     case "notfound" : notFoundMessage = val; break;
      case "css": if (authorOptions) style = val; break;
      case "itemid": listItemID = val; break;
-     case "javascript": if (authorOptions) contextMenu = val; break;
-     case "javascriptafter": if (authorOptions) script2 = val; break;
+     case "javascript": if (authorOptions) javaScript = val; break;
+     case "javascriptafter": if (authorOptions) javaScriptAfter = val; break;
      case "thumbnail": thumbnailWidth = val; break;
      case "wiki": strWikiColumn = val; break;
      case "wikilink": strWikiLink = val; break;
@@ -644,7 +644,7 @@ namespace DradaBex {
       SPSite simpleSite = null;
       SPWeb simpleWeb = null;
       bool foreignSite = false;
-      bool tmpLogonUsed = false;
+      bool subWebOpened = false;
       if (!string.IsNullOrEmpty(siteName)) {
        if (siteName.StartsWith("http")) {
         foreignSite=true;
@@ -654,7 +654,7 @@ namespace DradaBex {
        }
        else {
         try {
-         tmpLogonUsed=true;
+         subWebOpened=true;
          simpleWeb=SPContext.Current.Site.OpenWeb(siteName);
         }
         catch (Exception wex) {
@@ -736,7 +736,7 @@ namespace DradaBex {
           }
          }
          if (lidOpen<1) {
-          writer.Write(startMessage);
+          writer.Write(notFoundMessage);
           if (trace) {
            writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em;clear:both'>" + dmp + "</ul>");
           }
@@ -772,9 +772,9 @@ namespace DradaBex {
         string ven ="";
         string toc ="";
         if (tocOption) lit += "<a name='aetop'></a>";
-        string fontPath = "/_layouts/images/DradaBex/";
-        if (SPVersion >= 15) fontPath = "/_layouts/15/images/DradaBex/";
-        if (trace) dmp += "<li>IconPath=" + fontPath;
+        string iconPath = "/_layouts/images/DradaBex/";
+        if (SPVersion >= 15) iconPath = "/_layouts/15/images/DradaBex/";
+        if (trace) dmp += "<li>IconPath=" + iconPath;
         foreach (SPField spField in simpleList.Fields) {
         try {
         string displayName = spField.Title;
@@ -1011,7 +1011,7 @@ namespace DradaBex {
               val += "<br><span class=AEDVemail>" + uval.User.Email + "</span>";
              }
              else if (formatOption.Contains("e-mail")) {
-              val += "&nbsp;<a class=AEDVemail href='mailto:" + uval.User.Email + "'><img src='" + fontPath + "MailIcon.gif' border=0 style='vertical-align:text-bottom' title='send mail..'></a>";
+              val += "&nbsp;<a class=AEDVemail href='mailto:" + uval.User.Email + "'><img src='" + iconPath + "MailIcon.gif' border=0 style='vertical-align:text-bottom' title='send mail..'></a>";
              }
              if (sep.StartsWith("<p")) val += "</p>";
              nbr++;
@@ -1095,7 +1095,7 @@ namespace DradaBex {
             else {
              val = "";
              if (formatOption.Contains("noimage")) {
-              val = fontPath + "Avatar.gif";
+              val = iconPath + "Avatar.gif";
              }
             }
            }
@@ -1226,7 +1226,7 @@ namespace DradaBex {
           }
 
           if (val.Contains("@") && val.Contains(".") && !val.Contains(" ") && val.Length<50) {
-           string tt = "<img src='" + fontPath + "MailIcon.gif' border=0 style='vertical-align:text-bottom' title='send mail..'>";
+           string tt = "<img src='" + iconPath + "MailIcon.gif' border=0 style='vertical-align:text-bottom' title='send mail..'>";
            if (formatOption=="plain") tt = val;
            val = "<a href='mailto:" + val + "'>" + tt + "</a>";
           }
@@ -1313,11 +1313,11 @@ namespace DradaBex {
          if (pNo>5) break;
         }
         //-----------------------
-        //ContentType mask
+        //fields in javascript=
         //-----------------------
-        if (!string.IsNullOrEmpty(contextMenu) && contextMenu.Contains("{")) {
+        if (!string.IsNullOrEmpty(javaScript) && javaScript.Contains("{")) {
          pNo=0;
-         while (contextMenu.Contains("{" + displayName + "}")){
+         while (javaScript.Contains("{" + displayName + "}")){
           string val="";
           if (simpleItem[displayName]!=null) {
            val = simpleItem[displayName].ToString();
@@ -1331,7 +1331,7 @@ namespace DradaBex {
            }
            if (trace) dmp += val;
           }
-          contextMenu=contextMenu.Replace("{" + displayName + "}",val);
+          javaScript=javaScript.Replace("{" + displayName + "}",val);
           pNo++;
           //sanity
           if (pNo>5) break;
@@ -1350,18 +1350,18 @@ namespace DradaBex {
         }
 
         //add some quick icons for common fields
-        tmpTemplate = tmpTemplate.Replace("[fax]","<img src='" + fontPath + "fax.png' style='vertical-align:bottom' width=16 title='Fax'>&nbsp;&nbsp;");
-        tmpTemplate = tmpTemplate.Replace("[phone]","<img src='" + fontPath + "phone.png' style='vertical-align:bottom' width=16 title='Phone'>&nbsp;&nbsp;");
-        tmpTemplate = tmpTemplate.Replace("[cellphone]","<img src='" + fontPath + "cellphone.png' style='vertical-align:bottom' width=16 title='Cellphone'>&nbsp;&nbsp;");
-        tmpTemplate = tmpTemplate.Replace("[mail]","<img src='" + fontPath + "mail.png' style='vertical-align:bottom' width=16 title='E-Mail'>&nbsp;&nbsp;");
+        tmpTemplate = tmpTemplate.Replace("[fax]","<img src='" + iconPath + "fax.png' style='vertical-align:bottom' width=16 title='Fax'>&nbsp;&nbsp;");
+        tmpTemplate = tmpTemplate.Replace("[phone]","<img src='" + iconPath + "phone.png' style='vertical-align:bottom' width=16 title='Phone'>&nbsp;&nbsp;");
+        tmpTemplate = tmpTemplate.Replace("[cellphone]","<img src='" + iconPath + "cellphone.png' style='vertical-align:bottom' width=16 title='Cellphone'>&nbsp;&nbsp;");
+        tmpTemplate = tmpTemplate.Replace("[mail]","<img src='" + iconPath + "mail.png' style='vertical-align:bottom' width=16 title='E-Mail'>&nbsp;&nbsp;");
         tmpTemplate = tmpTemplate.Replace("[files]", xx);
-        tmpTemplate = tmpTemplate.Replace("[ical]","<img src='" + fontPath + "iCal.gif' class=AEDVical style='cursor:pointer' ONCLICK=\"javascript:__doPostBack('__ICAL', '" + simpleItem.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" title='export..' alt='export..'>");
+        tmpTemplate = tmpTemplate.Replace("[ical]","<img src='" + iconPath + "iCal.gif' class=AEDVical style='cursor:pointer' ONCLICK=\"javascript:__doPostBack('__ICAL', '" + simpleItem.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" title='export..' alt='export..'>");
         tmpTemplate = tmpTemplate.Replace("[pageurl]",thisPageUrl);
         tmpTemplate = tmpTemplate.Replace("[itemid]",simpleItem.ID.ToString());
         tmpTemplate = tmpTemplate.Replace("[videos]",xxx);
         //------support custom iCal export
-        string icalStartField = "Title";
-        string icalEndField = "Location";
+        string icalSummaryField = "Title";
+        string icalLocationField = "Location";
         if (tmpTemplate.Contains("[ical:")) {
          int p1 = tmpTemplate.IndexOf("[ical:");
          int p2 = tmpTemplate.IndexOf("]",p1+6);
@@ -1370,10 +1370,10 @@ namespace DradaBex {
           if (trace) dmp += "<li>ICAL=" + fldNames;
           string[] flds = fldNames.Split(',');
           for (int l=0;l<flds.Length;l++) {
-           if (l==0) icalStartField = flds[0];
-           if (l==1) icalEndField = flds[1];
+           if (l==0) icalSummaryField = flds[0];
+           if (l==1) icalLocationField = flds[1];
           }
-          tmpTemplate = tmpTemplate.Replace("[ical:" + fldNames + "]","<img src='" + fontPath + "iCal.gif' class=AEDVical style='cursor:pointer' ONCLICK=\"javascript:__doPostBack('__ICAL', '" + simpleItem.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" title='export..' alt='export..'>");
+          tmpTemplate = tmpTemplate.Replace("[ical:" + fldNames + "]","<img src='" + iconPath + "iCal.gif' class=AEDVical style='cursor:pointer' ONCLICK=\"javascript:__doPostBack('__ICAL', '" + simpleItem.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" title='export..' alt='export..'>");
          }
         }
         //check i export calendar event was requested
@@ -1399,8 +1399,8 @@ namespace DradaBex {
            iSdate = string.Format("{0:yyyyMMdd}", cE1);
            iStime = string.Format("{0:HHmmss}", cE1);
            ret.WriteLine("DTEND:" + iSdate + "T" + iStime + "Z");
-           if (!string.IsNullOrEmpty(icalStartField)) {
-            string sv = simpleItem[icalStartField].ToString();
+           if (!string.IsNullOrEmpty(icalSummaryField)) {
+            string sv = simpleItem[icalSummaryField].ToString();
             int pos=sv.IndexOf(";#");
             if (pos>0) sv=sv.Substring(pos+2);
             ret.WriteLine("SUMMARY:" + sv);
@@ -1411,7 +1411,7 @@ namespace DradaBex {
            string sat="";
            if (!string.IsNullOrEmpty(vloc)) sat=vloc;
            else {
-            sat=simpleItem[icalEndField].ToString();
+            sat=simpleItem[icalLocationField].ToString();
             int pos=sat.IndexOf(";#");
             if (pos>0) sat=sat.Substring(pos+2);
            }
@@ -1490,7 +1490,7 @@ namespace DradaBex {
          lit += "  //alert(n);\n";
          lit += "}\n";
          lit += "</script>\n";
-         script2 = "AEDVHideTabs();AEDVTabClick(1);";
+         javaScriptAfter = "AEDVHideTabs();AEDVTabClick(1);";
         }
 
         //=============accordion=====================
@@ -1579,7 +1579,7 @@ namespace DradaBex {
          }
         }
         if (printButton) {
-         tmpTemplate="<div id='AEDVprint'>" + tmpTemplate.Replace("[print]","<a id='AEDVprintbutton' class='ms-addnew AEDVLinkButton' href='javascript:printAEDV();'><img src='" + fontPath + "print.gif' style='vertical-align:bottom' border=0 title='Print'></a>") + "</div>";
+         tmpTemplate="<div id='AEDVprint'>" + tmpTemplate.Replace("[print]","<a id='AEDVprintbutton' class='ms-addnew AEDVLinkButton' href='javascript:printAEDV();'><img src='" + iconPath + "print.gif' style='vertical-align:bottom' border=0 title='Print'></a>") + "</div>";
         }
 
         int bp=0;
@@ -1657,7 +1657,7 @@ namespace DradaBex {
         if (strTemplate.Contains("[email]")) {
          //[email]
          string mailpage=simpleWeb.Url + "/_layouts/AEFormWebpart/AEForm.aspx?AEFormDialog=" + mailTemplate + "&pageUrl=" + HttpContext.Current.Request.Url.AbsoluteUri;
-         string mailtag = "<img src='" + fontPath + "mail.png' style='vertical-align:bottom' width=16 title='E-Mail' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + mailpage + "', title:'E-mail'})}tdql1();\" >&nbsp;&nbsp;";
+         string mailtag = "<img src='" + iconPath + "mail.png' style='vertical-align:bottom' width=16 title='E-Mail' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + mailpage + "', title:'E-mail'})}tdql1();\" >&nbsp;&nbsp;";
          tmpTemplate = tmpTemplate.Replace("[email]", mailtag);
         }
 
@@ -1792,7 +1792,7 @@ namespace DradaBex {
 #endregion
        }
       }
-      if (!String.IsNullOrEmpty(siteName) || tmpLogonUsed) {
+      if (!String.IsNullOrEmpty(siteName) || subWebOpened) {
        if (foreignSite) simpleSite.Dispose();
        simpleWeb.Dispose();
       }
@@ -1808,8 +1808,8 @@ namespace DradaBex {
     }
    }
 
-   if (!string.IsNullOrEmpty(contextMenu)) {
-    writer.Write("<script type='text/javascript'>" + contextMenu + "</script>");
+   if (!string.IsNullOrEmpty(javaScript)) {
+    writer.Write("<script type='text/javascript'>" + javaScript + "</script>");
    }
 
    string us = (HttpContext.Current.Request.UserAgent ?? "").ToLower();
@@ -1941,8 +1941,8 @@ namespace DradaBex {
    }
    writer.Write(lit);
 
-   if (!string.IsNullOrEmpty(script2)) {
-    writer.Write("<script type='text/javascript'>" + script2 + "</script>");
+   if (!string.IsNullOrEmpty(javaScriptAfter)) {
+    writer.Write("<script type='text/javascript'>" + javaScriptAfter + "</script>");
    }
    if (trace) {
     writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em;clear:both'>" + dmp + "</ul>");
