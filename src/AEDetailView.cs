@@ -338,10 +338,10 @@ namespace DradaBex {
    string mailTemplate = "mailpage.txt";
    string pictureTooltip = "open picture..";
    bool tocOption = false;
-   string bean = HttpContext.Current.Request.QueryString["AEDVOptions"];
-   bool authorOptions = string.IsNullOrEmpty(bean); //the URL's options set no script or style
-   if (authorOptions) bean=_Options; else bean = bean.Replace("$","|");
-   string[] optvalues = bean.Split('|');
+   string strOptions = HttpContext.Current.Request.QueryString["AEDVOptions"];
+   bool authorOptions = string.IsNullOrEmpty(strOptions); //the URL's options set no script or style
+   if (authorOptions) strOptions=_Options; else strOptions = strOptions.Replace("$","|");
+   string[] optvalues = strOptions.Split('|');
    for(int j=0; j<optvalues.Length; j++) {
     string opt = optvalues[j];
     string val = "";
@@ -455,8 +455,8 @@ namespace DradaBex {
      string templateFolder = myPath + "\\DradaBex\\";
      int pos = strTemplate.IndexOf("|");
      if (pos>0) {
-      int pos9 = myPath.LastIndexOf("\\");
-      templateFolder = myPath.Substring(0,pos9) + "\\Features\\";
+      int lastSlash = myPath.LastIndexOf("\\");
+      templateFolder = myPath.Substring(0,lastSlash) + "\\Features\\";
       strTemplatePath = templateFolder + strTemplate.Substring(0,pos) + "\\" + strTemplate.Substring(pos+1);
      }
      else strTemplatePath = templateFolder + strTemplate;
@@ -759,8 +759,8 @@ namespace DradaBex {
        if (simpleItem!=null) {
 
         string tmpTemplate = strTemplate.Replace("´","");
-        string xx = "";
-        string xxx = "";
+        string fileLinks = "";
+        string videoTags = "";
         string thisPageUrl = HttpContext.Current.Request.Url.PathAndQuery;
         if (thisPageUrl.Contains("?")) thisPageUrl=thisPageUrl.Remove(thisPageUrl.IndexOf("?"));
 
@@ -768,8 +768,8 @@ namespace DradaBex {
         DateTime myLocalTime = simpleWeb.RegionalSettings.TimeZone.UTCToLocalTime(myServerTime);
 
 
-        string vloc="";
-        string ven ="";
+        string eventLocation="";
+        string eventDescription ="";
         string toc ="";
         if (tocOption) lit += "<a name='aetop'></a>";
         string iconPath = "/_layouts/images/DradaBex/";
@@ -811,11 +811,11 @@ namespace DradaBex {
            val = val.Remove(0,val.IndexOf("#")+1);
           }
           else if (spField.Type == SPFieldType.URL) {
-           string s2 = val;
+           string urlText = val;
            string urlref = val;
            int comma = val.IndexOf(",");
            if (comma>0) {
-            s2 = val.Substring(comma+1);
+            urlText = val.Substring(comma+1);
             urlref = val.Substring(0,comma);
            }
            string ext = urlref.Substring(urlref.LastIndexOf('.')).ToLower();
@@ -823,23 +823,23 @@ namespace DradaBex {
             val = urlref;
             //auto detect picture
             if (formatOption.StartsWith("picture")) {
-             string k0 = thumbnailWidth;
-             string k = formatOption;
-             int p1=k.IndexOf(":");
+             string pictureWidth = thumbnailWidth;
+             string pictureOption = formatOption;
+             int p1=pictureOption.IndexOf(":");
              if (p1>0) {
-              k0 = k.Substring(p1+1); k = k.Substring(0,p1);
+              pictureWidth = pictureOption.Substring(p1+1); pictureOption = pictureOption.Substring(0,p1);
              }
-             p1 = k.IndexOf(",");
-             if (p1>0) { pictureTooltip = k.Substring(p1+1);}
-             string titref = "title='" + pictureTooltip + "' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + urlref + "', title:'" + displayName + "'})}tdql1();\" href='#'";
-             val = "<img " + titref + " class=AEDVpicture src='" + urlref + "' class=AEDVpicture style='max-width:" + k0 + "px;padding:2px;margin-bottom:6px;cursor:pointer'>";
+             p1 = pictureOption.IndexOf(",");
+             if (p1>0) { pictureTooltip = pictureOption.Substring(p1+1);}
+             string pictureLink = "title='" + pictureTooltip + "' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + urlref + "', title:'" + displayName + "'})}tdql1();\" href='#'";
+             val = "<img " + pictureLink + " class=AEDVpicture src='" + urlref + "' class=AEDVpicture style='max-width:" + pictureWidth + "px;padding:2px;margin-bottom:6px;cursor:pointer'>";
             }
            }
            else if (formatOption=="raw") {
             val = urlref;
            }
            else {
-            val = "<a class=AEDVlink href='" + urlref + "'>" + s2 + "</a>";
+            val = "<a class=AEDVlink href='" + urlref + "'>" + urlText + "</a>";
            }
           }
           else if (spField.Type == SPFieldType.MultiChoice) {
@@ -859,15 +859,15 @@ namespace DradaBex {
             if (formatOption.StartsWith("joinfield=")) {
              //get join field from remote list
              string joinExp = formatOption.Substring(10);
-             string[] jex = joinExp.Split(',');                 
+             string[] joinParts = joinExp.Split(',');                 
              if (trace) dmp += "<br>JoinField=" + fldid;
              int fldnbr = int.Parse(fldid);
              if (trace) dmp += "|" + fldnbr;
-             SPList jList = simpleWeb.Lists[jex[0]];
-             if (trace) dmp += "|" + jList + "|" + jex[1];
+             SPList jList = simpleWeb.Lists[joinParts[0]];
+             if (trace) dmp += "|" + jList + "|" + joinParts[1];
              SPListItem joinItem = jList.GetItemById(fldnbr);
-             if (joinItem[jex[1]]!=null) {
-              val = joinItem[jex[1]].ToString();
+             if (joinItem[joinParts[1]]!=null) {
+              val = joinItem[joinParts[1]].ToString();
               if (trace) dmp += "=" + val;
               pos = val.IndexOf(";#");
               if (pos>0) val = val.Substring(pos+2);
@@ -880,8 +880,8 @@ namespace DradaBex {
              else {
               val = "";
              }
-             if (jex[1]=="Ort") vloc = val;
-             else if (jex[1]=="Beschreibung") ven = val.Replace(Environment.NewLine,"").Replace("\n","");
+             if (joinParts[1]=="Ort") eventLocation = val;
+             else if (joinParts[1]=="Beschreibung") eventDescription = val.Replace(Environment.NewLine,"").Replace("\n","");
             }
             else {
              //format Option
@@ -973,7 +973,7 @@ namespace DradaBex {
                val += "<img class=AEDVpicture src='/_layouts/15/userphoto.aspx?accountname=" + loginName + "&size=M' width=48 />";
               }
               else {
-               SPSecurity.CodeToRunElevated dodie = delegate {
+               SPSecurity.CodeToRunElevated readPhoto = delegate {
                 SPList list = SPContext.Current.Site.RootWeb.SiteUserInfoList;
                 SPListItem UserListItem = list.Items.GetItemById(uval.User.ID);
                 string photo;
@@ -992,7 +992,7 @@ namespace DradaBex {
                 }
                 val += "<img class=AEDVpicture src='" + photo + "' width=48 />";
                };
-               SPSecurity.RunWithElevatedPrivileges(dodie);
+               SPSecurity.RunWithElevatedPrivileges(readPhoto);
               }
              }
              catch {
@@ -1031,26 +1031,26 @@ namespace DradaBex {
               string ext = fileName.Substring(loc).ToLower();
               if (".bmp.gif.jpg.png.jpeg".IndexOf(ext)>=0) {
                if (formatOption.StartsWith("thumbnailvertical")) {
-                string k0 = thumbnailWidth;
+                string pictureSize = thumbnailWidth;
                 int p1=formatOption.IndexOf(":");
                 if (p1>0) {
-                 k0 = formatOption.Substring(p1+1);
+                 pictureSize = formatOption.Substring(p1+1);
                 }
-                val = val + "<a href='" + attachmentUrl + "' title='open picture..'><img class=AEDVpicture src='" + attachmentUrl + "' class=AEDVpicture width=" + k0 + " style='border:1px solid #e0e0e0;padding:2px;margin-bottom:6px'></a>";
+                val = val + "<a href='" + attachmentUrl + "' title='open picture..'><img class=AEDVpicture src='" + attachmentUrl + "' class=AEDVpicture width=" + pictureSize + " style='border:1px solid #e0e0e0;padding:2px;margin-bottom:6px'></a>";
                }
                else if (formatOption.StartsWith("thumbnail")) {
-                string k0 = thumbnailWidth;
+                string pictureSize = thumbnailWidth;
                 int p1=formatOption.IndexOf(":");
                 if (p1>0) {
-                 k0 = formatOption.Substring(p1+1);
+                 pictureSize = formatOption.Substring(p1+1);
                 }
                 if (formatOption.IndexOf("/popup")>0) {
                  //click on small image opens big image in popup...
                  string popupLink = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + attachmentUrl + "', title:'Image'})}tdql1();\" href='#'";
-                 val = val + "<a " + popupLink + "' title='open picture..'><img class=AEDVpicture src='" + attachmentUrl + "' class=AEDVpicture height=" + k0 + " style='border:1px solid silver'></a>&nbsp;";
+                 val = val + "<a " + popupLink + "' title='open picture..'><img class=AEDVpicture src='" + attachmentUrl + "' class=AEDVpicture height=" + pictureSize + " style='border:1px solid silver'></a>&nbsp;";
                 }
                 else {
-                 val = val + "<a href='" + attachmentUrl + "' title='open picture..'><img class=AEDVpicture src='" + attachmentUrl + "' class=AEDVpicture height=" + k0 + " style='border:1px solid silver'></a>&nbsp;";
+                 val = val + "<a href='" + attachmentUrl + "' title='open picture..'><img class=AEDVpicture src='" + attachmentUrl + "' class=AEDVpicture height=" + pictureSize + " style='border:1px solid silver'></a>&nbsp;";
                 }
                }
                else if (formatOption == "popup") {
@@ -1066,7 +1066,7 @@ namespace DradaBex {
                 string image = "/_layouts/images/" + SPUtility.MapToIcon(SPContext.Current.Web,attachmentUrl,string.Empty,iSize);
                 string popupLink = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + attachmentUrl + "', title:'Image'})}tdql1();\" href='#'";
                 val = val + "<a " + popupLink + " title='view image..'><img src='" + image + "' border=0 /> " + fileName + "</a>&nbsp;";
-                xx = xx + "<br><a href='" + attachmentUrl + "' target=_blank title='view attachment..'><img src='" + image + "' border=0 /> " + fileName + "</a>";
+                fileLinks = fileLinks + "<br><a href='" + attachmentUrl + "' target=_blank title='view attachment..'><img src='" + image + "' border=0 /> " + fileName + "</a>";
                }
                else {
                 val = attachmentUrl;
@@ -1075,7 +1075,7 @@ namespace DradaBex {
               }
               else {
                if (ext == ".mp4") {
-                xxx = xxx + "<video width='100%' controls><source src='" + attachmentUrl + "'>HTML5 video</video>";
+                videoTags = videoTags + "<video width='100%' controls><source src='" + attachmentUrl + "'>HTML5 video</video>";
                }
                else {
                 IconSize iSize = IconSize.Size32;
@@ -1087,7 +1087,7 @@ namespace DradaBex {
                   attachmentUrl = attachmentUrl + "?web=1";
                  }
                 }
-                xx = xx + "<br><a href='" + attachmentUrl + "' target=_blank title='view attachment..'><img src='" + image + "' border=0 /> " + fileName + "</a>";
+                fileLinks = fileLinks + "<br><a href='" + attachmentUrl + "' target=_blank title='view attachment..'><img src='" + image + "' border=0 /> " + fileName + "</a>";
                }
               }
              }
@@ -1150,14 +1150,14 @@ namespace DradaBex {
           else if (val.StartsWith("<img ")) {
            //enforce thumbnail size on image preview
            if (!string.IsNullOrEmpty(thumbnailWidth)) {
-            string k = thumbnailWidth;
+            string pictureWidth = thumbnailWidth;
             if (formatOption.StartsWith("picture")) {
              int p1=formatOption.IndexOf(":");
              if (p1>0) {
-              k = formatOption.Substring(p1+1);
+              pictureWidth = formatOption.Substring(p1+1);
              }
             }
-            val = val.Replace("style=\"","style=\"max-width:" + k + "px;");
+            val = val.Replace("style=\"","style=\"max-width:" + pictureWidth + "px;");
            }
           }
           else {
@@ -1226,9 +1226,9 @@ namespace DradaBex {
           }
 
           if (val.Contains("@") && val.Contains(".") && !val.Contains(" ") && val.Length<50) {
-           string tt = "<img src='" + iconPath + "MailIcon.gif' border=0 style='vertical-align:text-bottom' title='send mail..'>";
-           if (formatOption=="plain") tt = val;
-           val = "<a href='mailto:" + val + "'>" + tt + "</a>";
+           string mailLink = "<img src='" + iconPath + "MailIcon.gif' border=0 style='vertical-align:text-bottom' title='send mail..'>";
+           if (formatOption=="plain") mailLink = val;
+           val = "<a href='mailto:" + val + "'>" + mailLink + "</a>";
           }
 
           if (!string.IsNullOrEmpty (strWikiColumn) && val.Contains("[[")) {
@@ -1250,30 +1250,30 @@ namespace DradaBex {
               foreach (SPListItem item in listItemCollection1) {
                newId = item.ID;
                if (trace) dmp += "|ID=" + newId;
-               string addz = "";
-               string addzz = "";
+               string linkParams = "";
+               string linkTitle = "";
                if (!string.IsNullOrEmpty(strWikiLink)) {
-                addz = strWikiLink;
+                linkParams = strWikiLink;
                 //replace tokens
-                if (addz.Contains("{")) {
+                if (linkParams.Contains("{")) {
                  foreach (SPField spField3 in simpleList.Fields) {
                   if (!spField3.Hidden) {
                    string spName = spField3.InternalName;
                    if (trace) dmp += "<br>- Field=" + spName;
                    if (item[spName]!=null) {
-                    addz=addz.Replace("{" + spName + "}", item[spName].ToString());
+                    linkParams=linkParams.Replace("{" + spName + "}", item[spName].ToString());
                     if (spName == strWikiToolTip) {
-                     addzz = item[spName].ToString();
+                     linkTitle = item[spName].ToString();
                     }
                    }
                    else {
-                    addz=addz.Replace("{" + spName + "}", "");
+                    linkParams=linkParams.Replace("{" + spName + "}", "");
                    }
                   }
                  }
                 }
                }
-               val = val.Replace("[[" + wiki + "]]", "<a title='" + addzz + "..' class=AEwikilink href='" + thisPageUrl + "?AEDVId=" + newId + addz + "'>" + wiki + "</a>");
+               val = val.Replace("[[" + wiki + "]]", "<a title='" + linkTitle + "..' class=AEwikilink href='" + thisPageUrl + "?AEDVId=" + newId + linkParams + "'>" + wiki + "</a>");
                break; //for each
               }
               if (newId == 0) pos1=-1; //avoid endless loop for non-existent pages
@@ -1354,11 +1354,11 @@ namespace DradaBex {
         tmpTemplate = tmpTemplate.Replace("[phone]","<img src='" + iconPath + "phone.png' style='vertical-align:bottom' width=16 title='Phone'>&nbsp;&nbsp;");
         tmpTemplate = tmpTemplate.Replace("[cellphone]","<img src='" + iconPath + "cellphone.png' style='vertical-align:bottom' width=16 title='Cellphone'>&nbsp;&nbsp;");
         tmpTemplate = tmpTemplate.Replace("[mail]","<img src='" + iconPath + "mail.png' style='vertical-align:bottom' width=16 title='E-Mail'>&nbsp;&nbsp;");
-        tmpTemplate = tmpTemplate.Replace("[files]", xx);
+        tmpTemplate = tmpTemplate.Replace("[files]", fileLinks);
         tmpTemplate = tmpTemplate.Replace("[ical]","<img src='" + iconPath + "iCal.gif' class=AEDVical style='cursor:pointer' ONCLICK=\"javascript:__doPostBack('__ICAL', '" + simpleItem.ID + "');_spFormOnSubmitCalled = false;javascript:return false;\" title='export..' alt='export..'>");
         tmpTemplate = tmpTemplate.Replace("[pageurl]",thisPageUrl);
         tmpTemplate = tmpTemplate.Replace("[itemid]",simpleItem.ID.ToString());
-        tmpTemplate = tmpTemplate.Replace("[videos]",xxx);
+        tmpTemplate = tmpTemplate.Replace("[videos]",videoTags);
         //------support custom iCal export
         string icalSummaryField = "Title";
         string icalLocationField = "Location";
@@ -1400,24 +1400,24 @@ namespace DradaBex {
            iStime = string.Format("{0:HHmmss}", cE1);
            ret.WriteLine("DTEND:" + iSdate + "T" + iStime + "Z");
            if (!string.IsNullOrEmpty(icalSummaryField)) {
-            string sv = simpleItem[icalSummaryField].ToString();
-            int pos=sv.IndexOf(";#");
-            if (pos>0) sv=sv.Substring(pos+2);
-            ret.WriteLine("SUMMARY:" + sv);
+            string summary = simpleItem[icalSummaryField].ToString();
+            int pos=summary.IndexOf(";#");
+            if (pos>0) summary=summary.Substring(pos+2);
+            ret.WriteLine("SUMMARY:" + summary);
            }
            else {
             ret.WriteLine("SUMMARY:" + simpleItem.Title);
            }
-           string sat="";
-           if (!string.IsNullOrEmpty(vloc)) sat=vloc;
+           string location="";
+           if (!string.IsNullOrEmpty(eventLocation)) location=eventLocation;
            else {
-            sat=simpleItem[icalLocationField].ToString();
-            int pos=sat.IndexOf(";#");
-            if (pos>0) sat=sat.Substring(pos+2);
+            location=simpleItem[icalLocationField].ToString();
+            int pos=location.IndexOf(";#");
+            if (pos>0) location=location.Substring(pos+2);
            }
-           ret.WriteLine("LOCATION:" + sat);
-           if (!string.IsNullOrEmpty(ven)) {
-            ret.WriteLine("DESCRIPTION:" + ven);
+           ret.WriteLine("LOCATION:" + location);
+           if (!string.IsNullOrEmpty(eventDescription)) {
+            ret.WriteLine("DESCRIPTION:" + eventDescription);
            }
           }
           catch (Exception ex) {
@@ -1798,9 +1798,9 @@ namespace DradaBex {
       }
       EndRendering:;
      }
-     catch (Exception ial) {
-      lit+="<br>Site or List Error:" + ial.Message;
-      lit+="<li>" + ial.StackTrace;
+     catch (Exception ex) {
+      lit+="<br>Site or List Error:" + ex.Message;
+      lit+="<li>" + ex.StackTrace;
      }
     }
     else {
@@ -1812,28 +1812,28 @@ namespace DradaBex {
     writer.Write("<script type='text/javascript'>" + javaScript + "</script>");
    }
 
-   string us = (HttpContext.Current.Request.UserAgent ?? "").ToLower();
-   string testus = HttpContext.Current.Request.QueryString["useragent"];
-   if (!string.IsNullOrEmpty(testus)) us = testus;
-   bool isChrome = us.Contains("chrome/");
-   if (trace) dmp += "<li>UserAgent=" + HttpUtility.HtmlEncode(us) + "|Chrome=" + isChrome;
-   string t= ".AEButton {color:#444;min-width:6em;padding:7px 10px;xborder:1px solid #ababab;background-color:#fdfdfd;font:11px Segoe UI;vertical-align:middle;width:110px;text-align:center;cursor:pointer;display:inline-block} .AEButton:hover {background-color:#e0e0e0} " + _Css;
+   string userAgent = (HttpContext.Current.Request.UserAgent ?? "").ToLower();
+   string testUserAgent = HttpContext.Current.Request.QueryString["useragent"];
+   if (!string.IsNullOrEmpty(testUserAgent)) userAgent = testUserAgent;
+   bool isChrome = userAgent.Contains("chrome/");
+   if (trace) dmp += "<li>UserAgent=" + HttpUtility.HtmlEncode(userAgent) + "|Chrome=" + isChrome;
+   string styleSheet= ".AEButton {color:#444;min-width:6em;padding:7px 10px;xborder:1px solid #ababab;background-color:#fdfdfd;font:11px Segoe UI;vertical-align:middle;width:110px;text-align:center;cursor:pointer;display:inline-block} .AEButton:hover {background-color:#e0e0e0} " + _Css;
    if (!string.IsNullOrEmpty(style)) {
-    t = t + style;
+    styleSheet = styleSheet + style;
    }
    if (HttpContext.Current.Request.QueryString["ribbon"]=="0") {
-    t = t + " #s4-ribbonrow {display:none}";
+    styleSheet = styleSheet + " #s4-ribbonrow {display:none}";
    }
    if (isChrome) {
     //to solve chrome issue with dialogue
-    t = t + " .ms-dlgContent {position:fixed !important}";
+    styleSheet = styleSheet + " .ms-dlgContent {position:fixed !important}";
    }
    if (tocOption) {
     //Table of Content styles
-    t = t + " .AEtoc {-webkit-padding-start:20px} .AEanchor:hover {text-decoration:none} .AEtop {color:inherit;font-size:12px;vertical-align:super} .AEtoclink {color:inherit}";
+    styleSheet = styleSheet + " .AEtoc {-webkit-padding-start:20px} .AEanchor:hover {text-decoration:none} .AEtop {color:inherit;font-size:12px;vertical-align:super} .AEtoclink {color:inherit}";
    }
-   if (!string.IsNullOrEmpty(t)) {
-    lit += "<style>" + t + "</style>";
+   if (!string.IsNullOrEmpty(styleSheet)) {
+    lit += "<style>" + styleSheet + "</style>";
    }
    
    //EnforceChildControls on filtercombo
@@ -1929,12 +1929,10 @@ namespace DradaBex {
      script = script.Replace("EditTemplateDialog??","EditTemplateDialog" + wpInstance);
      writer.Write(script);
      writer.Write("<div>");
-     string sex = "<textarea id=squotAEDVtexsquot rows=40 cols=110 style=squotfont:12px Consolas;background:#f0f0f0;border:nonesquot>";
-     string lec = "";
-     string tejit = "";
-     lec = sex + strMyTemplate.Replace("'","squot").Replace("\"","&quot;") + "</textarea>";
-     tejit = "onclick=\"javascript:openAEDVEditTemplateDialog" + wpInstance + "('" + lec + "','Edit Template','Template');\" href='#'>";
-     writer.Write("<div style='margin-bottom:8px'><a class=AEDVEditButton " + tejit + "<img src='/_layouts/images/wpedit.gif' border=0 title='Edit Template..'> Edit Template..</a></div>");
+     string textareaTag = "<textarea id=squotAEDVtexsquot rows=40 cols=110 style=squotfont:12px Consolas;background:#f0f0f0;border:nonesquot>";
+     string textarea = textareaTag + strMyTemplate.Replace("'","squot").Replace("\"","&quot;") + "</textarea>";
+     string editLink = "onclick=\"javascript:openAEDVEditTemplateDialog" + wpInstance + "('" + textarea + "','Edit Template','Template');\" href='#'>";
+     writer.Write("<div style='margin-bottom:8px'><a class=AEDVEditButton " + editLink + "<img src='/_layouts/images/wpedit.gif' border=0 title='Edit Template..'> Edit Template..</a></div>");
      writer.Write("</div>");
      lit += "<style>.AEDVsave:hover {background:#e6f2fa}</style>";
     }
