@@ -729,8 +729,8 @@ namespace DradaBex {
          }
          else if (!string.IsNullOrEmpty(listItemID) && string.IsNullOrEmpty(strListColumn) && string.IsNullOrEmpty(strCamlQuery)) int.TryParse(listItemID,out lidOpen);
          else {
-          foreach (SPListItem simpleItem1 in simpleItemCollection) {
-           lidOpen = simpleItem1.ID;
+          foreach (SPListItem foundItem in simpleItemCollection) {
+           lidOpen = foundItem.ID;
            if (trace) dmp += "<li>ID=" + lidOpen;
            break;//just get the first list item
           }
@@ -1212,12 +1212,12 @@ namespace DradaBex {
             do {
              h2p=val.IndexOf("<h2>");
              if (h2p>=0) {
-              int h3p=val.IndexOf("</h2>",h2p+4);
-              string hh=val.Substring(h2p+4,h3p-h2p-4);
-              hh=hh.Replace("<br>","");
-              if (trace) dmp+="<br>toc=" + hh;
-              val = val.Substring(0,h2p) + "[h2]<a id=AEDVanchor" + iNo + " class=AEanchor>" + hh + "</a> <a class=AEtop href='#aetop'>^top</a>" + val.Substring(h3p);
-              toc+="<li class=AEtocitem><a class=AEtoclink href='#AEDVanchor" + iNo + "'>" + hh + "</a></li>";
+              int h2End=val.IndexOf("</h2>",h2p+4);
+              string heading=val.Substring(h2p+4,h2End-h2p-4);
+              heading=heading.Replace("<br>","");
+              if (trace) dmp+="<br>toc=" + heading;
+              val = val.Substring(0,h2p) + "[h2]<a id=AEDVanchor" + iNo + " class=AEanchor>" + heading + "</a> <a class=AEtop href='#aetop'>^top</a>" + val.Substring(h2End);
+              toc+="<li class=AEtocitem><a class=AEtoclink href='#AEDVanchor" + iNo + "'>" + heading + "</a></li>";
               iNo++;
              }
             } while (h2p>=0 && iNo<40);
@@ -1241,13 +1241,13 @@ namespace DradaBex {
              if (pos2>pos1) {
               string wiki = val.Substring(pos1+2,pos2-pos1-2);
               if (trace) dmp += "|" + wiki;
-              SPQuery camlQuery1 = new SPQuery();
+              SPQuery camlQuery = new SPQuery();
               string camlFilter = "<Where><Eq><FieldRef Name='" + strWikiColumn + "' /><Value Type='Text'>" + System.Security.SecurityElement.Escape(wiki) + "</Value></Eq></Where>";
               if (trace) dmp += "|CAML=" + camlFilter.Replace("<","[").Replace(">","]");
-              camlQuery1.Query = camlFilter;
+              camlQuery.Query = camlFilter;
               int newId = 0;
-              SPListItemCollection listItemCollection1 = simpleList.GetItems(camlQuery1);
-              foreach (SPListItem item in listItemCollection1) {
+              SPListItemCollection wikiItems = simpleList.GetItems(camlQuery);
+              foreach (SPListItem item in wikiItems) {
                newId = item.ID;
                if (trace) dmp += "|ID=" + newId;
                string linkParams = "";
@@ -1256,9 +1256,9 @@ namespace DradaBex {
                 linkParams = strWikiLink;
                 //replace tokens
                 if (linkParams.Contains("{")) {
-                 foreach (SPField spField3 in simpleList.Fields) {
-                  if (!spField3.Hidden) {
-                   string spName = spField3.InternalName;
+                 foreach (SPField linkField in simpleList.Fields) {
+                  if (!linkField.Hidden) {
+                   string spName = linkField.InternalName;
                    if (trace) dmp += "<br>- Field=" + spName;
                    if (item[spName]!=null) {
                     linkParams=linkParams.Replace("{" + spName + "}", item[spName].ToString());
@@ -1378,9 +1378,9 @@ namespace DradaBex {
         }
         //check i export calendar event was requested
         if (Page.IsPostBack && !string.IsNullOrEmpty(HttpContext.Current.Request["__EVENTARGUMENT"])) {
-         string xsender=HttpContext.Current.Request["__EVENTTARGET"];
-         if (trace) dmp += "<br>EventTar=" + xsender;
-         if (xsender=="__ICAL") {
+         string eventTarget=HttpContext.Current.Request["__EVENTTARGET"];
+         if (trace) dmp += "<br>EventTar=" + eventTarget;
+         if (eventTarget=="__ICAL") {
           string evid = HttpContext.Current.Request["__EVENTARGUMENT"];
           if (trace) dmp += "<li>EventArg=" + evid;
           System.IO.StringWriter ret = new System.IO.StringWriter();
@@ -1525,14 +1525,14 @@ namespace DradaBex {
           string editPar = tmpTemplate.Substring(e1+6,e2-e1-6);
           string editLabel = editPar;
           //hide button if logged user is not author
-          bool v = true;
+          bool showEdit = true;
           if (editPar.Contains("|")) {
            int p1=editPar.IndexOf("|");
            string fieldName = editPar.Substring(p1+1);
            editLabel = editPar.Substring(0,p1);
            //get hidden author field
            string authId = "";
-           v = false;
+           showEdit = false;
            if (simpleItem[fieldName]!=null) {
             authId = simpleItem[fieldName].ToString();
             if (trace) dmp += "<li>Editor=" + authId;
@@ -1543,12 +1543,12 @@ namespace DradaBex {
              SPUser user = SPContext.Current.Web.CurrentUser;
              if (user != null) {
               if (trace) dmp+= "<br>CurrentUser=" + user.ID + "|" + user.LoginName + "|" + user.Name;
-              v = (user.ID == authorid);
+              showEdit = (user.ID == authorid);
              } 
             }
            }
           }
-          if (v) {
+          if (showEdit) {
            tmpTemplate = tmpTemplate.Replace("[edit:" + editPar + "]", editStyle + editLabel + "</a>");
           }
           else {
